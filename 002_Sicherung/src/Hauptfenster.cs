@@ -11,14 +11,10 @@ namespace Sicherung
     using System.Security.Principal;
     using System.Diagnostics;
 
-    using SicherungDLL.Automatik;
     using SicherungDLL.Dateien;
     using SicherungDLL.Directorys;
-    using SicherungDLL.Email;
 
     using Sicherungsroboter.Properties;
-
-    using API;
 
     using Einstellungen = Sicherungsroboter.Sicherung.Einstellungen;
 
@@ -460,6 +456,7 @@ namespace Sicherung
 
         protected void kopier_ordner()
         {
+            Datei.NoLog = false;
             string destinationPath = Settings.Default.Zielordner;
             if (destinationPath == "")
             {
@@ -526,10 +523,7 @@ namespace Sicherung
             {
                 // VersionFlag and DeleteFlag are read by the same index i as Ordner, so all three
                 // collections must stay in the same order and have matching lengths.
-                if ((!outlook) && Convert.ToBoolean(Settings.Default.VersionFlag[i]))
-                {
-                    vcopy = true;
-                }
+                vcopy = (!outlook) && Convert.ToBoolean(Settings.Default.VersionFlag[i]);
                 string source_d = source[i];
                 string dest_d = "";
                 string path = Datei.GetPfad(source_d);
@@ -572,7 +566,7 @@ namespace Sicherung
                     try
                     {
                         string destV = dest_d + @"\";
-                        dest_d += @"\" + path.Substring(path.LastIndexOf(@"\") + 1);
+                        dest_d += @"\" + Path.GetFileName(path);
                         // A source that ends in a backslash, such as a drive root "D:\", gives an
                         // empty last segment, so dest_d would equal destV. The drive letter is
                         // appended as the folder name instead. Example: dest "E:\Sich" with path
@@ -590,6 +584,7 @@ namespace Sicherung
                     if (!my.OK) { copyerr = true; }
                     if (my.NotAllowed) { files_notallowed = true; }
                     succSum += my.CopiedFiles;
+                    my.CopiedFiles = 0L;
                 }
                 else
                 {

@@ -2,6 +2,8 @@ using System;
 
 namespace SicherungDLL.Directorys
 {
+	public delegate void FileChangeEventHandler(object source, FileChangeEventArgs e);
+
 	/// <summary>
 	/// Carries the path of the file currently being copied.
 	/// </summary>
