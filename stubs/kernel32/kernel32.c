@@ -216,7 +216,7 @@ int DeleteFileW(const char *name)
 }
 
 /* Copies the bytes and, as Windows does, gives the copy the source's times. */
-static int copy_file(const char *source, const char *destination, int fail_if_exists)
+int CopyFileW(const char *source, const char *destination, int fail_if_exists)
 {
     char *src = unix_path(source), *dst = unix_path(destination);
     int in = open(src, O_RDONLY), out = -1, error = 0;
@@ -250,15 +250,10 @@ static int copy_file(const char *source, const char *destination, int fail_if_ex
     return error ? fail(error) : 1;
 }
 
-int CopyFileW(const char *source, const char *destination, int fail_if_exists)
-{
-    return copy_file(source, destination, fail_if_exists);
-}
-
 /* No progress routine is called; flag 1 is COPY_FILE_FAIL_IF_EXISTS. */
 int CopyFileEx(const char *source, const char *destination, void *progress, void *data, int cancel, uint32_t flags)
 {
-    return copy_file(source, destination, flags & 1);
+    return CopyFileW(source, destination, flags & 1);
 }
 
 intptr_t CreateFileW(const char *name, uint32_t access, uint32_t share, void *security,
