@@ -53,6 +53,7 @@ public class BibliothekTests
         string q = NeuerOrdner();
         string tief = q + "\\x\\y\\z";
         API.Directory.Create(tief);
+        API.Directory.Create(q);
         Assert.True(System.IO.Directory.Exists(q + "/x/y/z"));
 
         API.File.Create(tief + "\\leer.txt");
@@ -141,7 +142,7 @@ public class BibliothekTests
         {
             CopyFile.Copy(q + "\\Thumbs.db", q + "\\t.db");
             Assert.DoesNotContain("Snapshot", ausgabe.ToString());
-            CopyFile.Copy(q + "\\fehlt.txt", q + "\\f.txt");
+            Assert.ThrowsAny<Exception>(() => CopyFile.Copy(q + "\\fehlt.txt", q + "\\b.txt"));
             Assert.Contains("Deleting Snapshot Set", ausgabe.ToString());
         }
         finally

@@ -99,12 +99,18 @@ public class ProgrammTests
     }
 
     [Fact]
-    public void FehlenderOrdnerWirdGemeldet()
+    public void FehlenderOrdnerWirdGemeldetWederAngelegtNochImZielGeloescht()
     {
-        string q = NeuerOrdner() + "/fehlt";
-        Hauptfenster f = Starten(NeuerOrdner(), q);
+        string q = NeuerOrdner() + "/fehlt", qv = NeuerOrdner() + "/fehlt", z = NeuerOrdner();
+        NeueDatei(z, "alt/a.txt", "a");
+        Hauptfenster f = Starten(z, q, qv);
+        Settings.Default.DeleteFlag[0] = "True";
+        Settings.Default.VersionFlag[1] = "True";
         string log = Sichern(f);
         Assert.Contains("Fehler: " + q + " existiert nicht!", log);
+        Assert.Contains("Fehler: " + qv + " existiert nicht!", log);
+        Assert.False(System.IO.Directory.Exists(qv));
+        Assert.True(System.IO.File.Exists(z + "/alt/a.txt"));
         Assert.Contains("Fehler: Nicht erfolgreich - 0 Files kopiert, 0 gelöscht", log);
     }
 
@@ -159,6 +165,11 @@ public class ProgrammTests
         string kopie = z + "/" + System.IO.Path.GetFileName(q);
         Assert.False(System.IO.File.Exists(kopie + "/weg.txt"));
         Assert.True(System.IO.File.Exists(kopie + "/bleibt.txt"));
+
+        // A target that cannot be reached (a file stands in its path) ends the run with its summary.
+        Settings.Default.Zielordner = NeueDatei(z, "datei", "x") + "/ziel";
+        Feld<TextBox>(f, "logs").Text = "";
+        Assert.Contains("0 Files kopiert", Sichern(f));
     }
 
     [Fact]

@@ -488,13 +488,15 @@ namespace Sicherung
                 try
                 {
                     // Shutdown is delayed by 30 seconds and forces applications closed. The
-                    // process exits right away so the pending shutdown is not held up.
+                    // process saves the log and exits right away so the pending shutdown is not
+                    // held up.
                     Process.Start(@"shutdown.exe","/s /t 30 /f");
                 }
                 catch
                 {
                     this.writeToLogfile("Fehler beim Herunterfahren");
                 }
+                Settings.Default.Save();
                 Environment.Exit(1);
             }
         }
@@ -535,9 +537,9 @@ namespace Sicherung
                     // overwritten the same day next week. This gives at most seven rotating
                     // copies.
                     dest_d = dest + @"\" + culture.DateTimeFormat.DayNames[(int)DateTime.Now.DayOfWeek];
-                    if (!API.Directory.Exists(path))
+                    if (!API.Directory.Exists(dest_d))
                     {
-                        API.Directory.CreateDirectory(path);
+                        API.Directory.CreateDirectory(dest_d);
                     }
                 }
                 else if (byHand)
@@ -593,8 +595,8 @@ namespace Sicherung
                 }
 
                 // Deletion at the target runs after the copy and is controlled per source. It
-                // never applies to Outlook sources.
-                if ((!outlook) && (Settings.Default.DeleteFlag.Count != 0) && Convert.ToBoolean(Settings.Default.DeleteFlag[i])) // wenn dateien auch gelöscht werden sollen...
+                // never applies to Outlook sources, nor when the source or its copy is missing.
+                if ((!outlook) && (Settings.Default.DeleteFlag.Count != 0) && Convert.ToBoolean(Settings.Default.DeleteFlag[i]) && API.Directory.Exists(path) && API.Directory.Exists(dest_d)) // wenn dateien auch gelöscht werden sollen...
                 {
                     my.DeleteOld(dest_d, path);
                     delSum += my.DeletedFiles;
@@ -745,6 +747,7 @@ namespace Sicherung
                 {
                     if (!this.copy.IsAlive)
                     {
+                        this.byHand = false;
                         this.writeToLogfile("Kopiert...");
                         this.copy = new Thread(this.kopier_ordner);
                         this.copy.Start();

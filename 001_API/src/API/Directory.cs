@@ -65,28 +65,36 @@ namespace API
         }
 
         /// <summary>
-        /// Resolves the full path only on the outermost call. If creation fails, it creates the
-        /// parent first and then retries. maxError limits how deep that goes.
+        /// Resolves the full path only on the outermost call. If creation fails because the
+        /// parent is missing, it creates the parent first and then retries. maxError limits how
+        /// deep that goes. Both are reset even when a call throws.
         /// </summary>
         public static void Create(string path)
         {
-            if (!full)
+            try
             {
-                path = Path.GetFullPath(path);
-                full = true;
-            }
-            if (!Win32Native.CreateDirectoryW(path, IntPtr.Zero))
-                if (maxError != 4)
+                if (!full)
                 {
-                    maxError++;
-                    // The search starts before the last character, so a trailing backslash is
-                    // skipped. Example: "X:\a\b\c\" gives "X:\a\b".
-                    Create(path.Substring(0, path.LastIndexOf("\\", path.Length - 2)));
-                    maxError = 0;
+                    path = Path.GetFullPath(path);
+                    full = true;
                 }
-            // Retry once the parents exist. Its result is not checked.
-            Win32Native.CreateDirectoryW(path, IntPtr.Zero);
-            full = false;
+                if (!Win32Native.CreateDirectoryW(path, IntPtr.Zero) && System.Runtime.InteropServices.Marshal.GetLastWin32Error() == Win32Native.ERROR_PATH_NOT_FOUND)
+                    if (maxError != 4)
+                    {
+                        maxError++;
+                        // The search starts before the last character, so a trailing backslash is
+                        // skipped. Example: "X:\a\b\c\" gives "X:\a\b".
+                        Create(path.Substring(0, path.LastIndexOf("\\", path.Length - 2)));
+                        maxError = 0;
+                    }
+                // Retry once the parents exist. Its result is not checked.
+                Win32Native.CreateDirectoryW(path, IntPtr.Zero);
+            }
+            finally
+            {
+                full = false;
+                maxError = 0;
+            }
         }
         public static void Delete(string path)
         {

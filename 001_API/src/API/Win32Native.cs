@@ -20,6 +20,10 @@ namespace API
         /// </summary>
         internal const int ERROR_NO_MORE_FILES = 18;
         /// <summary>
+        /// Win32 error code of CreateDirectoryW when a parent folder is missing.
+        /// </summary>
+        internal const int ERROR_PATH_NOT_FOUND = 3;
+        /// <summary>
         /// Two signed 32-bit halves. Callers combine them into one 64-bit tick count.
         /// </summary>
         public struct FILETIME

@@ -142,8 +142,9 @@ namespace SicherungDLL.Directorys
 
                 Console.WriteLine();
                 // Copy flags 0 overwrite an existing destination. pbCancel 0 passes no cancel
-                // flag.
-                CopyFileEx(sourceFilePath, destFilePath, m_oCPR, (IntPtr)0, 0, 0);
+                // flag. A failed copy throws, so the caller does not count the file.
+                if (!CopyFileEx(sourceFilePath, destFilePath, m_oCPR, (IntPtr)0, 0, 0))
+                    throw new System.ComponentModel.Win32Exception();
                 Console.WriteLine();
                 Console.WriteLine("Done !" + source + " -> " + destination);
             }
@@ -166,8 +167,10 @@ namespace SicherungDLL.Directorys
                     Console.WriteLine("Deleting Snapshot Set.");
                     if (vssBackupComponent != null)
                     {
-                        // true forces deletion of the snapshot set.
-                        vssBackupComponent.DeleteSnapshotSet(backupId, true);
+                        // true forces deletion of the snapshot set. None was started while
+                        // backupId is still empty.
+                        if (backupId != Guid.Empty)
+                            vssBackupComponent.DeleteSnapshotSet(backupId, true);
                         vssBackupComponent.Dispose();
                     }
                 }

@@ -62,8 +62,8 @@ namespace SicherungDLL.Directorys
                 // The check further down catches the folder elsewhere.
                 if (sourcePath + "System Volume Information" == src)
                     continue;
-                // With recurse false, the loop copies nothing at all, neither files nor folders.
-                if (recurse)
+                // With recurse false, only the top-level files are copied and folders are skipped.
+                if (recurse || !API.Directory.Exists(src))
                 {
                     string dest = destinationPath + Path.GetFileName(src);
                     if (API.Directory.Exists(src))
