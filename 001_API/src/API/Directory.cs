@@ -28,10 +28,9 @@ namespace API
                 {
                     MyFile mf = new MyFile();
                     mf.length = (uint)data.nFileSizeLow + (uint)data.nFileSizeHigh * 0x100000000L;
-                    UInt32 u = (UInt32)data.ftLastWriteTime.dwLowDateTime;
-                    long l = (long)data.ftLastWriteTime.dwHighDateTime;
-                    long l1 = (long)(l << 32) | u;
-                    mf.access = l1;
+                    UInt32 low = (UInt32)data.ftLastWriteTime.dwLowDateTime;
+                    long high = data.ftLastWriteTime.dwHighDateTime;
+                    mf.access = (high << 32) | low;
                     {
                         // A nonzero dwReserved0 holds the reparse tag of a reparse point such as a
                         // junction. Those entries are skipped.

@@ -59,13 +59,11 @@ namespace API
             // The casts to uint keep a low word above 2^31 from turning negative. Example: high 1,
             // low 5 gives 4294967301.
             f.length = (uint)data.nFileSizeLow + (uint)data.nFileSizeHigh * 0x100000000L;
-            UInt32 u = (UInt32)data.ftLastWriteTime.dwLowDateTime;
-            long l = (long)data.ftLastWriteTime.dwHighDateTime;
+            UInt32 low = (UInt32)data.ftLastWriteTime.dwLowDateTime;
+            long high = data.ftLastWriteTime.dwHighDateTime;
             // Joins the two FILETIME halves into 100-ns ticks, as DateTime.FromFileTime expects.
             // The low half is cast to UInt32 so its sign bit cannot spread into the high half.
-            long l1 = (long)(l << 32) | u;
-
-            f.access = l1;
+            f.access = (high << 32) | low;
             return exists;
         }
         /// <summary>

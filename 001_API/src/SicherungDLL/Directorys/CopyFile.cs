@@ -28,7 +28,7 @@ namespace SicherungDLL.Directorys
         /// <summary>
         /// Passed as the progress routine. While it is null, CopyFileEx makes no callbacks.
         /// </summary>
-        private static CopyProgressRoutine m_oCPR;
+        private static CopyProgressRoutine progressRoutine;
 
         // Import CopyFileEx
         [DllImport("kernel32.dll", SetLastError = true)]
@@ -42,7 +42,7 @@ namespace SicherungDLL.Directorys
          );
 
         public CopyFile() { }
-        // Import CopyFile, DeteleFile and RemoveDirectory
+        // Import CopyFile, DeleteFile and RemoveDirectory
 
         [DllImport("kernel32.dll", SetLastError = true)]
         public static extern bool CopyFileA(string lpExistingFileName, string lpNewFileName, bool bFailIfExists);
@@ -102,7 +102,7 @@ namespace SicherungDLL.Directorys
             IVssBackupComponents vssBackupComponent = null;
             string srcVolumeRoot = null;
             FileInfo fileInfo = new FileInfo(source);
-            Guid vssSnapshotId = new Guid(), backupId = new Guid();
+            Guid vssSnapshotId = Guid.Empty, backupId = Guid.Empty;
             String sourceFilePath = null, destFilePath = null;
             VssSnapshotProperties snapshotProperties = null;
             try
@@ -143,7 +143,7 @@ namespace SicherungDLL.Directorys
                 Console.WriteLine();
                 // Copy flags 0 overwrite an existing destination. pbCancel 0 passes no cancel
                 // flag. A failed copy throws, so the caller does not count the file.
-                if (!CopyFileEx(sourceFilePath, destFilePath, m_oCPR, (IntPtr)0, 0, 0))
+                if (!CopyFileEx(sourceFilePath, destFilePath, progressRoutine, IntPtr.Zero, 0, 0))
                     throw new System.ComponentModel.Win32Exception();
                 Console.WriteLine();
                 Console.WriteLine("Done !" + source + " -> " + destination);

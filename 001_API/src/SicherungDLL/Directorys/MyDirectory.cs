@@ -15,7 +15,7 @@ namespace SicherungDLL.Directorys
         /// A single instance is reused and its FileName is overwritten for each file, so handlers
         /// must not keep it.
         /// </summary>
-        private FileChangeEventArgs e = new FileChangeEventArgs("Kopiere....");
+        private FileChangeEventArgs changeArgs = new FileChangeEventArgs("Kopiere....");
         private StringBuilder tmpsource;
         private bool ok = true;
         private bool notAllowed = false;
@@ -90,11 +90,11 @@ namespace SicherungDLL.Directorys
                             continue;
                         }
                     }
-                    bool a = false;
-                    e.FileName = src;
+                    bool fileNotAllowed = false;
+                    changeArgs.FileName = src;
                     if (this.OnFileChangeHandler != null)
                     {
-                        OnFileChangeHandler(this, e);
+                        OnFileChangeHandler(this, changeArgs);
                     }
 
                     API.MyFile f;
@@ -112,7 +112,7 @@ namespace SicherungDLL.Directorys
                         }
                         catch (UnauthorizedAccessException)
                         {
-                            a = true;
+                            fileNotAllowed = true;
                             this.notAllowed = true;
                         }
                         catch (Exception e)
@@ -123,7 +123,7 @@ namespace SicherungDLL.Directorys
 
                         // Confirms the file arrived. This is skipped after access denied, which is
                         // reported through NotAllowed instead.
-                        if (!API.File.Exists(dest) && !a)
+                        if (!API.File.Exists(dest) && !fileNotAllowed)
                         {
                             Dateien.Datei.writeToLogfile(dest + " existiert nicht!");
                             ok = false;
@@ -131,10 +131,10 @@ namespace SicherungDLL.Directorys
                     }
                     else
                     {
-                        // 2 * 10000000 ticks is 2 seconds. The file is copied when the source is
+                        // FILETIME ticks are TimeSpan ticks. The file is copied when the source is
                         // at least 2 s newer or the size differs. Example: dest 0, source
                         // 20,000,000 copies; source 19,999,999 does not.
-                        if (f.access + 2 * 10000000 - 1 < mf.access || f.length != mf.length)
+                        if (f.access + 2 * TimeSpan.TicksPerSecond - 1 < mf.access || f.length != mf.length)
                         {
                             try
                             {
