@@ -7,7 +7,7 @@ using System.Linq;
 using SicherungDLL.Directorys;
 using Xunit;
 
-// The library's jobs (JOBS.md 15-17), through kernel32's stand-in, as the program calls them.
+// The library's jobs, through kernel32's stand-in, as the program calls them.
 public class BibliothekTests
 {
     internal static string NeuerOrdner()
@@ -86,27 +86,27 @@ public class BibliothekTests
         string b = NeueDatei(q, "unter/b.txt", "bbbbb");
         NeueDatei(q, "$RECYCLE.BIN/c.txt", "c");
         NeueDatei(q, "ausnahme/d.txt", "d");
-        MyDirectory my = new MyDirectory();
-        my.AddAusnahme(q + "\\Ausnahme");
+        MyDirectory dir = new MyDirectory();
+        dir.AddAusnahme(q + "\\Ausnahme");
         List<string> gemeldet = new List<string>();
-        my.OnFileChangeHandler += (s, e) => gemeldet.Add(e.FileName);
+        dir.OnFileChangeHandler += (s, e) => gemeldet.Add(e.FileName);
 
-        my.Copy(q, z, true);
+        dir.Copy(q, z, true);
 
-        Assert.Equal(2, my.CopiedFiles);
-        Assert.Equal(8, my.CopiedBytes);
+        Assert.Equal(2, dir.CopiedFiles);
+        Assert.Equal(8, dir.CopiedBytes);
         Assert.Equal(new[] { q + "\\a.txt", q + "\\unter\\b.txt" }, gemeldet.OrderBy(n => n));
         Assert.Equal("bbbbb", System.IO.File.ReadAllText(z + "/unter/b.txt"));
         Assert.False(System.IO.Directory.Exists(z + "/$RECYCLE.BIN"));
         Assert.False(System.IO.Directory.Exists(z + "/ausnahme"));
-        Assert.True(my.OK);
+        Assert.True(dir.OK);
 
-        my.Copy(q, z, true);
-        Assert.Equal(2, my.CopiedFiles);
+        dir.Copy(q, z, true);
+        Assert.Equal(2, dir.CopiedFiles);
 
         System.IO.File.SetLastWriteTime(b, System.IO.File.GetLastWriteTime(b).AddSeconds(10));
-        my.Copy(q, z, true);
-        Assert.Equal(3, my.CopiedFiles);
+        dir.Copy(q, z, true);
+        Assert.Equal(3, dir.CopiedFiles);
     }
 
     [Fact]
@@ -117,11 +117,11 @@ public class BibliothekTests
         NeueDatei(z, "bleibt.txt", "1");
         NeueDatei(z, "weg.txt", "2");
         NeueDatei(z, "alt/weg2.txt", "3");
-        MyDirectory my = new MyDirectory();
+        MyDirectory dir = new MyDirectory();
 
-        my.DeleteOld(z, q);
+        dir.DeleteOld(z, q);
 
-        Assert.Equal(2, my.DeletedFiles);
+        Assert.Equal(2, dir.DeletedFiles);
         Assert.True(System.IO.File.Exists(z + "/bleibt.txt"));
         Assert.False(System.IO.File.Exists(z + "/weg.txt"));
         Assert.False(System.IO.Directory.Exists(z + "/alt"));

@@ -106,10 +106,9 @@ namespace Sicherung
         {
             if (Settings.Default.Log.Count > 0)
             {
-                foreach (string i in Settings.Default.Log)
+                foreach (string zeile in Settings.Default.Log)
                 {
-                    TextBox text = logs;
-                    text.Text = text.Text + i + Environment.NewLine;
+                    logs.Text = logs.Text + zeile + Environment.NewLine;
                 }
             }
             else
@@ -183,17 +182,17 @@ namespace Sicherung
             }
             else
             {
-                FileChangeEventArgs x = obj as FileChangeEventArgs;
+                FileChangeEventArgs args = obj as FileChangeEventArgs;
                 // Names shorter than 18 characters are shown whole. Longer ones keep only the
                 // first segment and the last two so they fit the label. Example: "C:\a\b\c\d.txt"
                 // becomes "C:\ ... \c\d.txt".
-                if (x.FileName.Length < 18)
+                if (args.FileName.Length < 18)
                 {
-                    this.process.Text = x.FileName;
+                    this.process.Text = args.FileName;
                 }
                 else
                 {
-                    string[] split = x.FileName.Split('\\');
+                    string[] split = args.FileName.Split('\\');
                     int len = split.Length;
                     this.process.Text = split[0] + "\\ ... \\" + split[len - 2] + "\\" + split[len - 1];
                 }
@@ -514,7 +513,7 @@ namespace Sicherung
             bool outlookver = false;
             long succSum = 0L;
             long delSum = 0L;
-            MyDirectory my = new MyDirectory();
+            MyDirectory dir = new MyDirectory();
             // The second ';'-separated field of the first Outlook entry decides weekday versioning
             // for every Outlook source in this run.
             if (outlook && Convert.ToBoolean(Settings.Default.Outlook[0].Split(new char[] { ';' })[1]))
@@ -526,9 +525,8 @@ namespace Sicherung
                 // VersionFlag and DeleteFlag are read by the same index i as Ordner, so all three
                 // collections must stay in the same order and have matching lengths.
                 vcopy = (!outlook) && Convert.ToBoolean(Settings.Default.VersionFlag[i]);
-                string source_d = source[i];
                 string dest_d = "";
-                string path = Datei.GetPfad(source_d);
+                string path = Datei.GetPfad(source[i]);
                 if ((outlook && outlookver) || (vcopy))
                 {
                     CultureInfo culture = new CultureInfo("de-AT", true);
@@ -564,7 +562,7 @@ namespace Sicherung
 
                 if (API.Directory.Exists(path))
                 {
-                    my.OnFileChangeHandler += new FileChangeEventHandler(this.dir_OnFileChangeHandler);
+                    dir.OnFileChangeHandler += new FileChangeEventHandler(this.dir_OnFileChangeHandler);
                     try
                     {
                         string destV = dest_d + @"\";
@@ -574,19 +572,19 @@ namespace Sicherung
                         // appended as the folder name instead. Example: dest "E:\Sich" with path
                         // "D:\" gives "E:\Sich\D\".
                         if (dest_d == destV) { dest_d += path[0] + @"\"; }
-                        my.Copy(path, dest_d, true);
+                        dir.Copy(path, dest_d, true);
                     }
                     catch (ThreadAbortException) { }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        MessageBox.Show(ex2.Message, "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                        MessageBox.Show(ex.Message, "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     }
                     // The flags only accumulate: one failing source marks the whole run as failed,
                     // and the later success message is suppressed.
-                    if (!my.OK) { copyerr = true; }
-                    if (my.NotAllowed) { files_notallowed = true; }
-                    succSum += my.CopiedFiles;
-                    my.CopiedFiles = 0L;
+                    if (!dir.OK) { copyerr = true; }
+                    if (dir.NotAllowed) { files_notallowed = true; }
+                    succSum += dir.CopiedFiles;
+                    dir.CopiedFiles = 0L;
                 }
                 else
                 {
@@ -598,11 +596,11 @@ namespace Sicherung
                 // never applies to Outlook sources, nor when the source or its copy is missing.
                 if ((!outlook) && (Settings.Default.DeleteFlag.Count != 0) && Convert.ToBoolean(Settings.Default.DeleteFlag[i]) && API.Directory.Exists(path) && API.Directory.Exists(dest_d)) // wenn dateien auch gelöscht werden sollen...
                 {
-                    my.DeleteOld(dest_d, path);
-                    delSum += my.DeletedFiles;
+                    dir.DeleteOld(dest_d, path);
+                    delSum += dir.DeletedFiles;
                     // The counter is reset after each folder so that delSum adds each folder's
                     // deletions exactly once.
-                    my.DeletedFiles = 0L;
+                    dir.DeletedFiles = 0L;
                 }
             }
             if (!copyerr)
@@ -783,8 +781,7 @@ namespace Sicherung
                 // Entries are added to the settings collection but only saved when the form
                 // closes.
                 Settings.Default.Log.Add(time);
-                TextBox text2 = this.logs;
-                text2.Text = text2.Text + time + Environment.NewLine;
+                this.logs.Text = this.logs.Text + time + Environment.NewLine;
             }
         }
 
@@ -795,11 +792,11 @@ namespace Sicherung
             {
                 if ((Settings.Default.Ordner != null) && (Settings.Default.Ordner.Count != 0))
                 {
-                    foreach (string i in Settings.Default.Ordner)
+                    foreach (string ordner in Settings.Default.Ordner)
                     {
                         // The test is a plain string prefix, so a target inside any source folder
                         // is refused and the dialog opens again.
-                        if (this.zielordnerBrowser.SelectedPath.StartsWith(i))
+                        if (this.zielordnerBrowser.SelectedPath.StartsWith(ordner))
                         {
                             MessageBox.Show("Zielordner u. Sicherungsordner überschneiden sich!", "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                             ziel_ordner_Click(sender, e);
