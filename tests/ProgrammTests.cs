@@ -9,8 +9,8 @@ using Sicherungsroboter.Properties;
 using Xunit;
 using static BibliothekTests;
 
-// The program's jobs (JOBS.md 1-7, 9, 10, 13, 18) through Hauptfenster and its dialogs, driving their
-// controls. No window is closed: closing ends the process.
+// The program's jobs through Hauptfenster and its dialogs, driving their controls.
+// No window is closed: closing ends the process.
 public class ProgrammTests
 {
     static ProgrammTests()
